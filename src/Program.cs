@@ -1,0 +1,8 @@
+namespace RenlaZo;
+
+// What a stage resolved to.
+public enum PatchOutcome
+{
+    Ready,
+    PatcherUpdated,
+}
